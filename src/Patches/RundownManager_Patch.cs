@@ -1,0 +1,51 @@
+/*
+ * Harmony patches on RundownManager tie the server connection to the host role and apply a forced
+ * session seed. After the master selects an expedition, non-hosts disconnect and a host that is
+ * not connected joins. Before SetActiveExpedition runs, the host's package takes forceSeed when it
+ * is set and nonzero.
+ */
+using HarmonyLib;
+using SNetwork;
+using TimeAttackCore.API;
+using TimeAttackCore.Data;
+using TimeAttackCore.ServerUpdates;
+using UnityEngine;
+using Globals;
+
+namespace TimeAttackCore.Patches
+{
+    [HarmonyPatch]
+    internal class RundownManager_Patch
+    {
+        /// <summary>
+        /// Set by StartExpedition.ChangeExpedition; null or 0 leaves the game's own seed in place.
+        /// </summary>
+        public static int? forceSeed;
+
+        [HarmonyPostfix]
+        [HarmonyPatch(typeof(RundownManager), "MasterSelectActiveExpedition")]
+        public static void Postfix()
+        {
+            if (!SNet.IsMaster && ApiClient.GetIsConnected())
+            {
+                ApiClient.ApiInstance.CloseAsync();
+            }
+
+            if (SNet.IsMaster && !ApiClient.GetIsConnected())
+            {
+                Plugin.Api.JoinAsync(TimeAttackConfig.GetLogin(), HandlerList.Handle);
+            }
+        }
+
+        [HarmonyPrefix]
+        [HarmonyPatch(typeof(RundownManager), "SetActiveExpedition")]
+
+        public static void SetActiveExp(ref pActiveExpedition expPackage)
+        {
+            if (forceSeed != null && forceSeed != 0 && SNet.IsMaster)
+            {
+                expPackage.sessionSeed = forceSeed.Value;
+            }
+        }
+    }
+}
