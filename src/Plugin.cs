@@ -73,6 +73,8 @@ namespace TimeAttackCore
             UIPage.Initialize();
             HandlerList.InitializeDefault();
 
+            JoinGame.StartupLoad();
+
             GameObject timerUIHost = new("RenderTimerUI_Host");
             UnityEngine.Object.DontDestroyOnLoad(timerUIHost);
             // The host object is kept across scene loads and hidden, so the components on it last

@@ -33,12 +33,12 @@ internal class LevelTimer
 
     public static void OnGameStateChanged(eGameStateName oldState, eGameStateName newState)
     {
-        if (oldState == eGameStateName.LobbyState && newState == eGameStateName.GameplayState)
+        if (oldState == eGameStateName.ReadyToStartLevel && newState == eGameStateName.InLevel)
         {
             Instance = new LevelTimer();
             ApiClient.ApiInstance.SendAsync(BuildRunStarted());
         }
-        if (oldState == eGameStateName.GameplayState && newState != eGameStateName.GameplayState)
+        if (oldState == eGameStateName.InLevel && newState != eGameStateName.InLevel)
         {
             // Without a recorded start there is no duration to report, so the transition is
             // ignored.
@@ -49,9 +49,9 @@ internal class LevelTimer
             // same run twice.
             Instance = null;
 
-            // AfterLevelState maps to Win, MainMenuState to Wiped, and any other target state to
+            // ExpeditionSuccess maps to Win, ExpeditionFail to Wiped, and any other target state to
             // Retired.
-            var levelEnd = newState == eGameStateName.AfterLevelState ? LevelEndResult.Win : newState == eGameStateName.MainMenuState ? LevelEndResult.Wiped : LevelEndResult.Retired;
+            var levelEnd = newState == eGameStateName.ExpeditionSuccess ? LevelEndResult.Win : newState == eGameStateName.ExpeditionFail ? LevelEndResult.Wiped : LevelEndResult.Retired;
 
             RunCompleted payload = new()
             {

@@ -50,6 +50,14 @@ namespace TimeAttackCore.ServerUpdates
             return DeserializeInto<T, E>(data, defaultOptions);
         }
 
+        /// <summary>
+        /// Reads data as T and gives it back as E, or default when the message is of another kind.
+        /// </summary>
+        public static E? DeserializeInto<T, E>(string data, JsonSerializerOptions options)
+        {
+            return JsonSerializer.Deserialize<T>(data, options) is E message ? message : default;
+        }
+
         public static T? Deserialize<T>(string data)
         {
             return Deserialize<T>(data, defaultOptions);

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using CellMenu;
 using SNetwork;
 using TimeAttackCore.API;
