@@ -30,6 +30,7 @@ internal class ApiClient
     public ApiClient(Uri baseUri)
     {
         _baseUri = baseUri;
+        client.BaseAddress = baseUri;
     }
 
     public static ApiConnection ApiInstance = null;

@@ -1,8 +1,7 @@
 /*
- * Harmony patches on RundownManager tie the server connection to the host role and apply a forced
- * session seed. After the master selects an expedition, non-hosts disconnect and a host that is
- * not connected joins. Before SetActiveExpedition runs, the host's package takes forceSeed when it
- * is set and nonzero.
+ * Harmony patch on RundownManager that applies a forced session seed: before SetActiveExpedition
+ * runs, the host's package takes forceSeed when it is set and nonzero. FollowHostRole is no patch;
+ * SNet_LobbyManager_Patch ties the connection to the host role after an expedition is selected.
  */
 using HarmonyLib;
 using SNetwork;
@@ -22,9 +21,7 @@ namespace TimeAttackCore.Patches
         /// </summary>
         public static int? forceSeed;
 
-        [HarmonyPostfix]
-        [HarmonyPatch(typeof(RundownManager), "MasterSelectActiveExpedition")]
-        public static void Postfix()
+        public static void FollowHostRole()
         {
             if (!SNet.IsMaster && ApiClient.GetIsConnected())
             {

@@ -1,6 +1,6 @@
 /*
- * Harmony postfix that re-sends the current round timer and leaderboard to the lobby whenever a
- * player joins the session hub, so the newcomer gets the shared state.
+ * Harmony postfix that re-sends the current round timer, and the leaderboard once there is one, to
+ * the lobby whenever a player joins the session hub, so the newcomer gets the shared state.
  */
 using HarmonyLib;
 using SNetwork;
@@ -29,6 +29,7 @@ internal class SNet_SyncManager_Patches
     {
         var (startTime, endTime, roundPhase) = RenderTimerUI.GetTimeState();
         LobbySync.LobbySync.SendTimer(startTime, endTime, roundPhase);
-        LobbySync.LobbySync.SendLeaderboardRender(render);
+        if (render != null)
+            LobbySync.LobbySync.SendLeaderboardRender(render);
     }
 }

@@ -22,6 +22,7 @@ namespace TimeAttackCore.ServerUpdates
         {
             // Needs UIPage.Instance, so this handler must be built after UIPage.Initialize.
             textMeshes = RenderLeaderboardUI.GenerateRound();
+            RenderLeaderboardUI.GeneratePoints();
         }
 
         public Result Handle(string data)

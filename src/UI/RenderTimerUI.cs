@@ -138,12 +138,12 @@ namespace TimeAttackCore.UI
             long ms = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             long diff = target - ms;
 
-            // Once a target passes, the phase moves to the next enum value, with the stored second
-            // target passed as first_duration. The loop repeats until a target lies ahead or none
-            // is left.
+            // Once a target passes, the phase moves to the next enum value, with the time left to
+            // the stored second target passed as first_duration. The loop repeats until a target
+            // lies ahead or none is left.
             while (diff < 0)
             {
-                SetUnixTarget(nextUnixTimestampTo, null, roundPhase + 1);
+                SetUnixTarget(nextUnixTimestampTo - ms, null, roundPhase + 1);
 
                 if (unixTimestampTo is long nextTarget)
                     diff = nextTarget - ms;
