@@ -83,12 +83,11 @@ internal class TimeAttackConfig
         {
             var systemClipboard = GUIUtility.systemCopyBuffer;
             // The clipboard is split at the first slash: "finals/abc/1" gives game "finals" and
-            // password "abc/1". With no slash, IndexOf returns -1 and the range slice throws
-            // ArgumentOutOfRangeException.
+            // password "abc/1". With no slash, the whole text is the game and the password empty.
             var separator = systemClipboard.IndexOf('/');
 
-            game = systemClipboard[..separator];
-            pass = systemClipboard[(separator + 1)..];
+            game = separator < 0 ? systemClipboard : systemClipboard[..separator];
+            pass = separator < 0 ? "" : systemClipboard[(separator + 1)..];
         }
 
         return new()

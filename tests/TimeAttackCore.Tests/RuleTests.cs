@@ -46,6 +46,10 @@ public class RuleTests(PluginHost host) : PluginTest(host)
         var login = TimeAttackConfig.GetLogin();
         Assert.Equal(("Player", "finals", "abc/1"), (login.username, login.gameName, login.password));
 
+        GUIUtility.systemCopyBuffer = "finals";
+        login = TimeAttackConfig.GetLogin();
+        Assert.Equal(("finals", ""), (login.gameName, login.password));
+
         TimeAttackConfig.GamePassword.Value = "pass";
         TimeAttackConfig.TeamName.Value = "Team";
         login = TimeAttackConfig.GetLogin();
