@@ -83,19 +83,20 @@ namespace TimeAttackCore.UI
             textRect.anchoredPosition = position;
 
             // With a background, the image sits at the given position under the parent and the
-            // text is nested inside it.
+            // text is nested inside it, centered on it.
             if (backgroundColor != null)
             {
                 GameObject backgroundObject = new GameObject("Background");
                 Image backgroundImage = backgroundObject.AddComponent<Image>();
                 backgroundImage.color = backgroundColor.Value;
 
-                RectTransform backgroundRect = backgroundObject.AddComponent<RectTransform>();
+                RectTransform backgroundRect = backgroundObject.GetComponent<RectTransform>();
                 backgroundRect.anchoredPosition = position;
                 backgroundRect.sizeDelta = size;
 
                 backgroundRect.SetParent(parent.transform, false);
                 textRect.SetParent(backgroundObject.transform, false);
+                textRect.anchoredPosition = new Vector2(0, 0);
             }
             else
             {

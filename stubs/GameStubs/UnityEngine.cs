@@ -98,8 +98,9 @@ namespace UnityEngine
             if (typeof(T).IsSubclassOf(typeof(MonoBehaviour)) && typeof(T).Assembly != typeof(GameObject).Assembly && !ClassInjector.IsTypeRegisteredInIl2Cpp(typeof(T)))
                 throw new InvalidOperationException($"{typeof(T)} is not registered in Il2Cpp");
 
-            if (typeof(T) == typeof(RectTransform) && transform is RectTransform existing)
-                return (T)(Component)existing;
+            // As in the engine, a second RectTransform is not added and null comes back.
+            if (typeof(T) == typeof(RectTransform) && transform is RectTransform)
+                return null;
 
             var component = (T)Activator.CreateInstance(typeof(T), true);
             if (component is RectTransform rect)
