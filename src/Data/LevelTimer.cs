@@ -1,11 +1,12 @@
 /*
  * Times each run and reports its start and end to the competition server, driven by game-state
- * changes. Moving from lobby to gameplay creates the shared Instance, stamping local wall-clock
- * time. It also sends a RunStarted with the team name and every lobby player's four gear slots.
+ * changes. Moving from lobby to gameplay creates the shared Instance, starting a Stopwatch.
+ * It also sends a RunStarted with the team name and every lobby player's four gear slots.
  * Leaving gameplay for any other state reads the elapsed milliseconds, clears Instance and sends a
  * RunCompleted with the outcome.
  */
 using System;
+using System.Diagnostics;
 using GameData;
 using Player;
 using SNetwork;
@@ -16,17 +17,16 @@ namespace TimeAttackCore.Data;
 internal class LevelTimer
 {
     public static LevelTimer? Instance;
-    DateTime startStamp;
+    Stopwatch startStamp;
 
     public LevelTimer()
     {
-        startStamp = DateTime.Now;
+        startStamp = Stopwatch.StartNew();
     }
 
     public uint GetDuration()
     {
-        var now = DateTime.Now;
-        var duration = now - startStamp;
+        var duration = startStamp.Elapsed;
         // The cast drops fractional milliseconds; a uint holds durations up to about 49.7 days.
         return (uint)duration.TotalMilliseconds;
     }
