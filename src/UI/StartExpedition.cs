@@ -100,10 +100,10 @@ namespace TimeAttackCore.UI
         {
             if (registered.Count == 0) return;
 
-            // Stops at the first request that succeeds.
+            // Tries every request in order, so a selection and a start from one frame both run.
             foreach(var reg in registered)
             {
-                if (Attempt(reg)) break;
+                Attempt(reg);
             }
 
             // The queue is emptied after one pass either way, so a request that fails its state or
