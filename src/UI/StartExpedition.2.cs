@@ -1,7 +1,8 @@
+using System;
 using Il2CppInterop.Runtime.Injection;
 using TimeAttackCore.Data;
 
-namespace TimeAttackCore.UI
+namespace TimeAttackCore.UI.Legacy
 {
     /// <summary>
     /// Setters only record requests, and Update carries them out. When both are pending in one

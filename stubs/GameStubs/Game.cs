@@ -21,6 +21,8 @@ public class GameStateManager
 {
     public static eGameStateName CurrentStateName { get; private set; }
     public static GameStateManager CurrentState { get; } = new();
+    public static GameStateManager Current => CurrentState;
+    public eGameStateName m_currentStateName => CurrentStateName;
 
     public static void ChangeState(eGameStateName newState)
     {
@@ -61,16 +63,18 @@ public class RundownManager
     static pActiveExpedition active;
 
     public static ActiveExpedition ActiveExpedition { get; } = new();
+    public static RundownManager Current { get; } = new();
+    public ActiveExpedition m_activeExpedition => ActiveExpedition;
 
     public static pActiveExpedition GetActiveExpeditionData() => active;
 
     /// <summary>The master's choice of expedition, which comes with a new session seed.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void MasterSelectActiveExpedition(eRundownTier tier, int expIndex) =>
-        SetActiveExpedition(new pActiveExpedition { tier = tier, expeditionIndex = expIndex, sessionSeed = Random.Shared.Next(1, int.MaxValue) });
+        Current.SetActiveExpedition(new pActiveExpedition { tier = tier, expeditionIndex = expIndex, sessionSeed = Random.Shared.Next(1, int.MaxValue) });
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void SetActiveExpedition(pActiveExpedition expPackage)
+    public void SetActiveExpedition(pActiveExpedition expPackage, ActiveExpedition expedition = null, bool flag = false)
     {
         active = expPackage;
         ActiveExpedition.SessionSeed = expPackage.sessionSeed;

@@ -136,7 +136,7 @@ public class RuleTests(PluginHost host) : PluginTest(host)
     [InlineData(true)]
     public void MatchingLevelOrZeroSeedSwitchesNothing(bool zeroSeed)
     {
-        RundownManager.SetActiveExpedition(new pActiveExpedition { tier = eRundownTier.TierB, expeditionIndex = 1, sessionSeed = 777 });
+        RundownManager.Current.SetActiveExpedition(new pActiveExpedition { tier = eRundownTier.TierB, expeditionIndex = 1, sessionSeed = 777 });
         var data = RundownManager.GetActiveExpeditionData();
         int mark = Log.Mark;
 
@@ -167,7 +167,7 @@ public class RuleTests(PluginHost host) : PluginTest(host)
         GameStateManager.ChangeState(state);
         HandlerList.Handle(Intermission(300, 60_000, """{"rundown_id":31,"tier":1,"index":0,"seed":4242}"""));
         Frames(2);
-        RundownManager.SetActiveExpedition(new pActiveExpedition { tier = eRundownTier.TierE, expeditionIndex = 4 });
+        RundownManager.Current.SetActiveExpedition(new pActiveExpedition { tier = eRundownTier.TierE, expeditionIndex = 4 });
         int mark = Log.Mark;
 
         Assert.True(RunUntil(() => RenderTimerUI.GetTimeState().Item3 == eRoundPhase.Running));
