@@ -17,18 +17,17 @@ namespace TimeAttackCore.Data;
 internal class LevelTimer
 {
     public static LevelTimer? Instance;
-    Stopwatch startStamp;
+    Stopwatch stopwatch;
 
     public LevelTimer()
     {
-        startStamp = Stopwatch.StartNew();
+        stopwatch = Stopwatch.StartNew();
     }
 
     public uint GetDuration()
     {
-        var duration = startStamp.Elapsed;
         // The cast drops fractional milliseconds; a uint holds durations up to about 49.7 days.
-        return (uint)duration.TotalMilliseconds;
+        return (uint)stopwatch.Elapsed.TotalMilliseconds;
     }
 
     public static void OnGameStateChanged(eGameStateName oldState, eGameStateName newState)
