@@ -28,13 +28,13 @@ namespace TimeAttackCore.UI
             var shareTransform = GameObject.Find("MainMenuLayer").transform.FindChild("CM_PageLoadout_CellUI(Clone)").FindChild("MovingContent").FindChild("ShareServerId");
 
             GameObject textObject = GameObject.Instantiate(shareTransform.FindChild("ShareText").gameObject);
-            var t1 = textObject.GetComponent<TMP_Localizer>();
+            var textLocalizer = textObject.GetComponent<TMP_Localizer>();
 
             GameObject buttonObject = GameObject.Instantiate(shareTransform.FindChild("Button Copy Clipboard").gameObject);
-            var t2 = buttonObject.GetComponent<TMP_Localizer>();
+            var buttonLocalizer = buttonObject.GetComponent<TMP_Localizer>();
 
-            GameObject.Destroy(t1);
-            GameObject.Destroy(t2);
+            GameObject.Destroy(textLocalizer);
+            GameObject.Destroy(buttonLocalizer);
 
             // Passing false keeps the copies' local layout under the share panel.
             textObject.transform.SetParent(shareTransform, false);
@@ -45,12 +45,12 @@ namespace TimeAttackCore.UI
             // Moved 300 units down so it sits below the existing share controls.
             textMeshPro.transform.position -= new Vector3(0, 300, 0);
 
-            var tWriter = buttonObject.GetComponent<CM_Item>();
+            var buttonItem = buttonObject.GetComponent<CM_Item>();
             // The managed lambda is cast to a System Action, then to the IL2CPP delegate type the
             // field expects.
-            tWriter.OnBtnPressCallback = (Il2CppSystem.Action<int>)(Action<int>)(i => OnBtnPressCallback(i));
-            tWriter.m_texts[0].text = "Join with code";
-            tWriter.transform.position -= new Vector3(0, 200, 0);
+            buttonItem.OnBtnPressCallback = (Il2CppSystem.Action<int>)(Action<int>)(i => OnBtnPressCallback(i));
+            buttonItem.m_texts[0].text = "Join with code";
+            buttonItem.transform.position -= new Vector3(0, 200, 0);
 
             spawnedObjects.Add(textObject);
             spawnedObjects.Add(buttonObject);
