@@ -157,7 +157,7 @@ namespace TimeAttackCore.UI
             // forceSeed lets the SetActiveExpedition prefix write this seed into the expedition
             // package the game applies next.
             RundownManager_Patch.forceSeed = ExpeditionData.seed;
-            CellMenu.CM_Utils.SelectExpedition((eRundownTier) ExpeditionData.tier, (int) ExpeditionData.index);
+            CellMenu.CM_Utils.SelectExpedition((eRundownTier) ExpeditionData.tier, ExpeditionData.index);
         }
     }
 }
